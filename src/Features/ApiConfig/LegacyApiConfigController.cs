@@ -1,7 +1,5 @@
 using System.Net.Http.Headers;
 
-using EPiServer.ServiceLocation;
-
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
