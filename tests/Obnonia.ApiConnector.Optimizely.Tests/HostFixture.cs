@@ -88,8 +88,7 @@ public sealed class HostFixture : IDisposable
             context.Database.EnsureDeleted();
         }
 
-        _factory = new WebApplicationFactory<Program>().WithWebHostBuilder(builder =>
-            builder.ConfigureServices(services => services.AddTransient<IStartupFilter, OutsideApi>()));
+        _factory = new HostFactory();
         _factory.UseKestrel(port);
         _factory.StartServer();
     }
@@ -131,6 +130,14 @@ public sealed class HostFixture : IDisposable
     public void Dispose()
     {
         _factory.Dispose();
+    }
+
+    private sealed class HostFactory : WebApplicationFactory<Program>
+    {
+        protected override void ConfigureWebHost(IWebHostBuilder builder)
+        {
+            builder.ConfigureServices(services => services.AddTransient<IStartupFilter, OutsideApi>());
+        }
     }
 
     private sealed class OutsideApi : IStartupFilter
