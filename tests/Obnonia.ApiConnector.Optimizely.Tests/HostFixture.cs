@@ -121,6 +121,18 @@ public sealed class HostFixture : IDisposable
         return Guid.Parse(await response.Content.ReadAsStringAsync());
     }
 
+    /// <summary>
+    /// Saves a connection and builds a request config from its endpoint with the given method.
+    /// </summary>
+    public async Task<(Guid ApiConfigId, Guid RequestConfigId)> CreateRequestConfigAsync(HttpClient client, string method)
+    {
+        Guid apiConfigId = await CreateConnectionAsync(client, method + " connection");
+        var endpoints = await JsonAsync(await client.GetAsync(Api + $"v2/RestEndpoint/GetAll?apiConfigId={apiConfigId}"));
+        Guid restEndpointId = endpoints.EnumerateArray().Single(e => e.GetProperty("method").GetString() == method).GetProperty("id").GetGuid();
+        var created = await client.PostAsJsonAsync(Api + "v2/RequestConfig/Create", new { apiConfigId, restEndpointId });
+        return (apiConfigId, (await JsonAsync(created)).GetGuid());
+    }
+
     public static async Task<JsonElement> JsonAsync(HttpResponseMessage response)
     {
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
