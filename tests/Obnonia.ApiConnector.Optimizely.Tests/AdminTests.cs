@@ -63,9 +63,10 @@ public sealed class AdminTests(HostFixture host)
     public async Task OpalTools_AreDiscoveredAndCallTheAddOn()
     {
         using var admin = await host.LoginAsync("opal-admin");
+        using var anonymous = new HttpClient { BaseAddress = new Uri(host.BaseAddress) };
         var (apiConfigId, id) = await host.CreateRequestConfigAsync(admin, "GET");
 
-        var discovery = await HostFixture.JsonAsync(await new HttpClient().GetAsync(host.BaseAddress + "/obnonia.apiconnector.optimizely/opal/discovery"));
+        var discovery = await HostFixture.JsonAsync(await anonymous.GetAsync("/obnonia.apiconnector.optimizely/opal/discovery"));
         var endpoints = discovery.GetProperty("functions").EnumerateArray().ToDictionary(f => f.GetProperty("name").GetString()!, f => f.GetProperty("endpoint").GetString()!);
         var connections = await HostFixture.JsonAsync(await admin.PostAsJsonAsync(endpoints["list_api_connections"], new { parameters = new { } }));
         var called = await admin.PostAsJsonAsync(endpoints["call_request_config"], new { parameters = new { requestConfigId = id } });

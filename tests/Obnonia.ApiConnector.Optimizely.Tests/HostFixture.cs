@@ -127,10 +127,15 @@ public sealed class HostFixture : IDisposable
     public async Task<(Guid ApiConfigId, Guid RequestConfigId)> CreateRequestConfigAsync(HttpClient client, string method)
     {
         Guid apiConfigId = await CreateConnectionAsync(client, method + " connection");
-        var endpoints = await JsonAsync(await client.GetAsync(Api + $"v2/RestEndpoint/GetAll?apiConfigId={apiConfigId}"));
-        Guid restEndpointId = endpoints.EnumerateArray().Single(e => e.GetProperty("method").GetString() == method).GetProperty("id").GetGuid();
+        Guid restEndpointId = await EndpointIdAsync(client, apiConfigId, method);
         var created = await client.PostAsJsonAsync(Api + "v2/RequestConfig/Create", new { apiConfigId, restEndpointId });
         return (apiConfigId, (await JsonAsync(created)).GetGuid());
+    }
+
+    public static async Task<Guid> EndpointIdAsync(HttpClient client, Guid apiConfigId, string method)
+    {
+        var endpoints = await JsonAsync(await client.GetAsync(Api + $"v2/RestEndpoint/GetAll?apiConfigId={apiConfigId}"));
+        return endpoints.EnumerateArray().Single(e => e.GetProperty("method").GetString() == method).GetProperty("id").GetGuid();
     }
 
     public static async Task<JsonElement> JsonAsync(HttpResponseMessage response)

@@ -71,8 +71,7 @@ public sealed class RequestConfigTests(HostFixture host)
         using var admin = await host.LoginAsync("rebuild-admin");
         var (apiConfigId, id) = await host.CreateRequestConfigAsync(admin, "PUT");
         await admin.PutAsJsonAsync(RequestConfig + "Update", new { id, name = "Save pet" });
-        var endpoints = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"v2/RestEndpoint/GetAll?apiConfigId={apiConfigId}"));
-        Guid get = endpoints.EnumerateArray().Single(e => e.GetProperty("method").GetString() == "GET").GetProperty("id").GetGuid();
+        Guid get = await HostFixture.EndpointIdAsync(admin, apiConfigId, "GET");
 
         var rebuilt = await HostFixture.JsonAsync(await admin.PostAsJsonAsync(RequestConfig + "Create", new { requestConfigId = id, apiConfigId, restEndpointId = get }));
         var config = await HostFixture.JsonAsync(await admin.GetAsync(RequestConfig + $"Get/{id}"));
@@ -106,14 +105,14 @@ public sealed class RequestConfigTests(HostFixture host)
         var saved = await admin.PostAsJsonAsync(HostFixture.Api + $"property/Upsert?RequestConfigRequestSchemaMappingId={mappingId}", new { properties = new[] { new { placeholder = "n", value = "one", parameterLocation = "body" } } });
         var properties = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"property/GetAllByMappingId?RequestConfigRequestSchemaMappingId={mappingId}"));
         var byProperty = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"getRequestConfigByPropertyId/{properties[0].GetProperty("id")}"));
-        var called = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"MakeApiRequest?requestConfigId={id}&url=unused"));
+        var called = JsonDocument.Parse((await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"MakeApiRequest?requestConfigId={id}&url=unused"))).GetString()!).RootElement;
         var byId = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"GetById?id={id}"));
         var byApiConfig = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"getAllRequestConfigs?id={apiConfigId}"));
         var all = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + "GetAll"));
 
         Assert.Equal(HttpStatusCode.OK, saved.StatusCode);
         Assert.Equal(id, byProperty.GetProperty("id").GetGuid());
-        Assert.Equal("POST /ping {\"n\":\"one\"}", string.Join(" ", new[] { "method", "path", "body" }.Select(p => JsonDocument.Parse(called.GetString()!).RootElement.GetProperty(p).GetString())));
+        Assert.Equal("POST /ping {\"n\":\"one\"}", string.Join(" ", new[] { "method", "path", "body" }.Select(p => called.GetProperty(p).GetString())));
         Assert.Equal("Ping", byId.GetProperty("name").GetString());
         Assert.Equal(id, byApiConfig.EnumerateArray().Single().GetProperty("id").GetGuid());
         Assert.Contains(all.EnumerateArray(), c => c.GetProperty("id").GetGuid() == id);
