@@ -37,6 +37,7 @@ public sealed class ApiConfigTests(HostFixture host)
         var before = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"v2/RestEndpoint/GetAll?apiConfigId={id}"));
 
         var updated = await admin.PutAsJsonAsync(ApiConfig + "Upsert", new { id, name = "Update", url = host.Outside, schemaData = HostFixture.Schema.Replace("\"put\"", "\"post\"") });
+        Guid keptId = await HostFixture.EndpointIdAsync(admin, id, "GET");
         var yaml = await admin.PutAsJsonAsync(ApiConfig + "Upsert", new { id, name = "Update", url = host.Outside, schemaData = HostFixture.YamlSchema });
         var noPaths = await admin.PutAsJsonAsync(ApiConfig + "Upsert", new { id, name = "Update", schemaData = "openapi: 3.0.1\ninfo: { title: Empty, version: '1' }\npaths: {}" });
         var after = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"v2/RestEndpoint/GetAll?apiConfigId={id}"));
@@ -45,7 +46,7 @@ public sealed class ApiConfigTests(HostFixture host)
         Assert.Equal(HttpStatusCode.OK, yaml.StatusCode);
         Assert.Equal(HttpStatusCode.InternalServerError, noPaths.StatusCode);
         Assert.Equal("GET /pets", after.EnumerateArray().Select(e => $"{e.GetProperty("method")} {e.GetProperty("path")}").Single());
-        Assert.DoesNotContain(before.EnumerateArray(), e => e.GetProperty("id").GetGuid() == after[0].GetProperty("id").GetGuid());
+        Assert.Equal(before.EnumerateArray().Single(e => e.GetProperty("method").GetString() == "GET").GetProperty("id").GetGuid(), keptId);
     }
 
     [Fact]
@@ -114,7 +115,7 @@ public sealed class ApiConfigTests(HostFixture host)
 
         Guid id = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { name = "Soap", url = "http://soap" }))).GetGuid();
         await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { id, name = "Soap 2", url = "http://soap", headers = new Dictionary<string, string> { ["SOAPAction"] = "A" } }));
-        var stored = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"GetById?id={id}"));
+        var stored = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"GetByIdAsync?id={id}"));
         var all = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + "GetAll"));
 
         Assert.Equal("Soap 2", stored.GetProperty("name").GetString());

@@ -33,25 +33,29 @@ public sealed class MappingTests(HostFixture host)
         var block = await HostFixture.JsonAsync(await admin.PostAsJsonAsync(HostFixture.Api + "ModelMapping/SeedRequestConfigBlockForApiService",
             new { requestConfigId = id, requestMappingId = mappingId, requestMessageParentModelName = "Pet" }));
         var missing = await admin.PostAsJsonAsync(HostFixture.Api + "ModelMapping/SeedRequestConfigBlockForApiService", new { requestConfigId = Guid.NewGuid() });
+        var (_, other) = await host.CreateRequestConfigAsync(admin, "GET");
+        var otherBlock = await HostFixture.JsonAsync(await admin.PostAsJsonAsync(HostFixture.Api + "ModelMapping/SeedRequestConfigBlockForApiService",
+            new { requestConfigId = other, requestMappingId = mappingId }));
 
         Assert.Equal(apiConfigId, block.GetProperty("apiConfigId").GetGuid());
         Assert.Equal("PUT /pets/{id} Pet", $"{block.GetProperty("method")} {block.GetProperty("path")} {block.GetProperty("requestMessageParentModelName")}");
         Assert.Equal(3, block.GetProperty("properties").GetArrayLength());
+        Assert.Equal(0, otherBlock.GetProperty("properties").GetArrayLength());
         Assert.Equal(HttpStatusCode.NotFound, missing.StatusCode);
     }
 
     [Fact]
-    public async Task MapRestProperties_FillsThePlaceholderBody()
+    public async Task MapRestProperties_FillsThePlaceholderBodyWithBodyPropertiesOnly()
     {
         using var admin = await host.LoginAsync("map-admin");
 
         var response = await admin.PostAsJsonAsync(HostFixture.Api + "ModelMapping/MapRestProperties", new
         {
             placeholderBody = "{\"name\":\"{{name}}\",\"note\":\"{{note}}\",\"id\":\"{{id}}\"}",
-            properties = new object[] { new { placeholder = "name", value = "Say \"hi\"" }, new { placeholder = "note" }, new { placeholder = "id", value = "7", parameterLocation = "path" } }
+            properties = new object[] { new { placeholder = "name", value = "Say \"hi\"", parameterLocation = "body" }, new { placeholder = "note", parameterLocation = "body" }, new { placeholder = "id", value = "7", parameterLocation = "path" } }
         });
 
-        Assert.Equal("{\"name\":\"Say \\u0022hi\\u0022\",\"note\":null,\"id\":\"7\"}", await response.Content.ReadAsStringAsync());
+        Assert.Equal("{\"name\":\"Say \\u0022hi\\u0022\",\"note\":null,\"id\":\"{{id}}\"}", await response.Content.ReadAsStringAsync());
     }
 
     [Fact]

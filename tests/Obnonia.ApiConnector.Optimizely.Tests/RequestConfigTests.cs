@@ -32,14 +32,14 @@ public sealed class RequestConfigTests(HostFixture host)
         using var admin = await host.LoginAsync("call-admin");
         var (_, put) = await host.CreateRequestConfigAsync(admin, "PUT");
         var (_, get) = await host.CreateRequestConfigAsync(admin, "GET");
-        await SetValuesAsync(admin, put, new() { ["id"] = "7", ["name"] = "Rex", ["age"] = "3" });
+        await SetValuesAsync(admin, put, new() { ["id"] = "7", ["name"] = "Rex", ["age"] = "3" }, excluded: "age");
         await SetValuesAsync(admin, get, new() { ["id"] = "a b", ["verbose"] = "true", ["X-Trace"] = "t1" });
 
         var putEcho = JsonDocument.Parse(await (await admin.GetAsync(RequestConfig + $"TestApiRequest/{put}")).Content.ReadAsStringAsync()).RootElement;
         var getEcho = JsonDocument.Parse(await (await admin.GetAsync(RequestConfig + $"TestApiRequest/{get}")).Content.ReadAsStringAsync()).RootElement;
 
         Assert.Equal("PUT /pets/7", $"{putEcho.GetProperty("method")} {putEcho.GetProperty("path")}");
-        Assert.Equal("{\"name\":\"Rex\",\"age\":3}", putEcho.GetProperty("body").GetString());
+        Assert.Equal("{\"name\":\"Rex\",\"age\":\"{{age}}\"}", putEcho.GetProperty("body").GetString());
         Assert.Equal("connection", putEcho.GetProperty("headers").GetProperty("X-Test").GetString());
         Assert.Equal("/pets/a b?verbose=true", $"{getEcho.GetProperty("path")}{getEcho.GetProperty("query")}");
         Assert.Equal("t1", getEcho.GetProperty("headers").GetProperty("X-Trace").GetString());
@@ -83,6 +83,24 @@ public sealed class RequestConfigTests(HostFixture host)
     }
 
     [Fact]
+    public async Task Create_WithALegacyConfigIdGivesItItsOwnMappingAndKeepsOtherConfigsProperties()
+    {
+        using var admin = await host.LoginAsync("legacy-rebuild-admin");
+        const string Legacy = HostFixture.Api + "requestconfig/";
+        Guid apiConfigId = await host.CreateConnectionAsync(admin, "Legacy rebuild");
+        Guid other = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { apiConfigId, name = "Other" }))).GetGuid();
+        await admin.PostAsJsonAsync(HostFixture.Api + "property/Upsert", new { properties = new[] { new { placeholder = other.ToString() } } });
+        Guid id = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { apiConfigId, name = "Ping" }))).GetGuid();
+
+        await HostFixture.JsonAsync(await admin.PostAsJsonAsync(RequestConfig + "Create", new { requestConfigId = id, apiConfigId, restEndpointId = await HostFixture.EndpointIdAsync(admin, apiConfigId, "GET") }));
+        var properties = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"v2/Property/GetAll?requestConfigId={id}"));
+        var unmapped = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"property/GetAllByMappingId?RequestConfigRequestSchemaMappingId={Guid.Empty}"));
+
+        Assert.Equal(["id", "verbose", "X-Trace"], properties.EnumerateArray().Select(p => p.GetProperty("placeholder").GetString()));
+        Assert.Contains(unmapped.EnumerateArray(), p => p.GetProperty("placeholder").GetString() == other.ToString());
+    }
+
+    [Fact]
     public async Task PropertyUpsert_AnswersNotFoundForAConfigWithoutMapping()
     {
         using var admin = await host.LoginAsync("property-admin");
@@ -102,11 +120,11 @@ public sealed class RequestConfigTests(HostFixture host)
 
         Guid id = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { apiConfigId, name = "Ping", method = "POST", path = "/ping", placeholderBody = "{\"n\":\"{{n}}\"}" }))).GetGuid();
         Guid mappingId = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "UpsertMapping", new { requestConfigId = id }))).GetGuid();
-        var saved = await admin.PostAsJsonAsync(HostFixture.Api + $"property/Upsert?RequestConfigRequestSchemaMappingId={mappingId}", new { properties = new[] { new { placeholder = "n", value = "one", parameterLocation = "body" } } });
+        var saved = await admin.PostAsJsonAsync(HostFixture.Api + $"property/Upsert?RequestConfigRequestSchemaMappingId={mappingId}", new { properties = new[] { new { placeholder = "n", value = "one", parameterLocation = "body", isIncluded = true } } });
         var properties = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"property/GetAllByMappingId?RequestConfigRequestSchemaMappingId={mappingId}"));
         var byProperty = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"getRequestConfigByPropertyId/{properties[0].GetProperty("id")}"));
         var called = JsonDocument.Parse((await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"MakeApiRequest?requestConfigId={id}&url=unused"))).GetString()!).RootElement;
-        var byId = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"GetById?id={id}"));
+        var byId = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"GetByIdAsync?id={id}"));
         var byApiConfig = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + $"getAllRequestConfigs?id={apiConfigId}"));
         var all = await HostFixture.JsonAsync(await admin.GetAsync(Legacy + "GetAll"));
 
@@ -118,12 +136,12 @@ public sealed class RequestConfigTests(HostFixture host)
         Assert.Contains(all.EnumerateArray(), c => c.GetProperty("id").GetGuid() == id);
     }
 
-    private static async Task SetValuesAsync(HttpClient admin, Guid requestConfigId, Dictionary<string, string> values)
+    private static async Task SetValuesAsync(HttpClient admin, Guid requestConfigId, Dictionary<string, string> values, string? excluded = null)
     {
         var properties = await HostFixture.JsonAsync(await admin.GetAsync(HostFixture.Api + $"v2/Property/GetAll?requestConfigId={requestConfigId}"));
         var updates = properties.EnumerateArray()
             .Where(p => values.ContainsKey(p.GetProperty("placeholder").GetString()!))
-            .Select(p => new { id = p.GetProperty("id").GetGuid(), placeholder = p.GetProperty("placeholder").GetString(), value = values[p.GetProperty("placeholder").GetString()!] });
+            .Select(p => new { id = p.GetProperty("id").GetGuid(), placeholder = p.GetProperty("placeholder").GetString(), value = values[p.GetProperty("placeholder").GetString()!], isIncluded = p.GetProperty("placeholder").GetString() != excluded });
         Assert.Equal(HttpStatusCode.OK, (await admin.PutAsJsonAsync(HostFixture.Api + $"v2/Property/Upsert/{requestConfigId}", updates)).StatusCode);
     }
 }

@@ -30,6 +30,7 @@ public sealed class LegacyApiConfigController : BaseController
     }
 
     [HttpGet]
+    [ActionName(nameof(GetByIdAsync))]
     public async Task<IActionResult> GetByIdAsync(string id)
     {
         try

@@ -49,6 +49,7 @@ public class LegacyRequestConfigController : BaseController
     /// </summary>
     /// <param name="id">The ID of the Request Config to retrieve.</param>
     [HttpGet]
+    [ActionName(nameof(GetByIdAsync))]
     public async Task<IActionResult> GetByIdAsync(string id)
     {
         try

@@ -17,7 +17,7 @@ public sealed class ModelMapperService(ApiConnectorDataContext context) : IModel
         var config = await context.RequestConfigs.SingleOrDefaultAsync(x => x.Id == requestConfigId && !x.IsDeleted)
             ?? throw new NotFoundException($"RequestConfig with ID {requestConfigId} not found.");
         var properties = await context.Properties
-            .Where(x => x.RequestConfigRequestSchemaMappingId == requestMappingId)
+            .Where(x => x.RequestConfigRequestSchemaMappingId == requestMappingId && context.RequestConfigRequestSchemaMappings.Any(m => m.Id == requestMappingId && m.RequestConfigId == config.Id))
             .OrderBy(x => x.OrderId)
             .ToListAsync();
 

@@ -133,6 +133,14 @@ public sealed class RequestConfigService(ApiConnectorDataContext context, IHttpC
     {
         var entity = await GetByIdRestAsync(id) ?? throw new NotFoundException($"RequestConfig with ID {id} not found.");
         var mappingId = await GetMappingIdRestAsync(id);
+        if (mappingId == Guid.Empty)
+        {
+            // A config saved through the legacy controller has no mapping yet; it gets its own.
+            var (mapping, _) = await context.FindOrAddAsync<RequestConfigRequestSchemaMappingEntity>(null);
+            mapping.RequestConfigId = id;
+            mappingId = mapping.Id;
+        }
+
         context.Properties.RemoveRange(context.Properties.Where(x => x.RequestConfigRequestSchemaMappingId == mappingId));
         await SetChildrenAsync(entity, mappingId, apiConfigId, restEndpointId, properties, placeholderBody);
         context.AddAudit(RecordType, false, entity.Id, requestedBy, ApiConnectorCoreConstants.RestApiType);
