@@ -11,6 +11,7 @@ namespace Obnonia.ApiConnector.Optimizely.Tests;
 public sealed class RequestConfigTests(HostFixture host)
 {
     private const string RequestConfig = HostFixture.Api + "v2/RequestConfig/";
+    private const string Legacy = HostFixture.Api + "requestconfig/";
 
     [Fact]
     public async Task Create_BuildsTheConfigWithPropertiesAndPlaceholderBodyFromTheSchema()
@@ -86,7 +87,6 @@ public sealed class RequestConfigTests(HostFixture host)
     public async Task Create_WithALegacyConfigIdGivesItItsOwnMappingAndKeepsOtherConfigsProperties()
     {
         using var admin = await host.LoginAsync("legacy-rebuild-admin");
-        const string Legacy = HostFixture.Api + "requestconfig/";
         Guid apiConfigId = await host.CreateConnectionAsync(admin, "Legacy rebuild");
         Guid other = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { apiConfigId, name = "Other" }))).GetGuid();
         await admin.PostAsJsonAsync(HostFixture.Api + "property/Upsert", new { properties = new[] { new { placeholder = other.ToString() } } });
@@ -115,7 +115,6 @@ public sealed class RequestConfigTests(HostFixture host)
     public async Task Legacy_SavesConfigMappingAndPropertiesAndCallsTheApi()
     {
         using var admin = await host.LoginAsync("legacy-admin");
-        const string Legacy = HostFixture.Api + "requestconfig/";
         Guid apiConfigId = await host.CreateConnectionAsync(admin, "Legacy");
 
         Guid id = (await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Legacy + "Upsert", new { apiConfigId, name = "Ping", method = "POST", path = "/ping", placeholderBody = "{\"n\":\"{{n}}\"}" }))).GetGuid();

@@ -120,9 +120,7 @@ public sealed class RequestConfigService(ApiConnectorDataContext context, IHttpC
     public async Task<Guid> CreateRequestConfigWithChildrenRestAsync(Guid apiConfigId, Guid restEndpointId, List<RequestProperty> properties, string? placeholderBody, string? requestedBy)
     {
         var (entity, _) = await context.FindOrAddAsync<RequestConfigEntity>(null);
-        var (mapping, _) = await context.FindOrAddAsync<RequestConfigRequestSchemaMappingEntity>(null);
-        mapping.RequestConfigId = entity.Id;
-        await SetChildrenAsync(entity, mapping.Id, apiConfigId, restEndpointId, properties, placeholderBody);
+        await SetChildrenAsync(entity, await AddMappingAsync(entity.Id), apiConfigId, restEndpointId, properties, placeholderBody);
         context.AddAudit(RecordType, true, entity.Id, requestedBy, ApiConnectorCoreConstants.RestApiType);
         await context.SaveChangesAsync();
 
@@ -136,9 +134,7 @@ public sealed class RequestConfigService(ApiConnectorDataContext context, IHttpC
         if (mappingId == Guid.Empty)
         {
             // A config saved through the legacy controller has no mapping yet; it gets its own.
-            var (mapping, _) = await context.FindOrAddAsync<RequestConfigRequestSchemaMappingEntity>(null);
-            mapping.RequestConfigId = id;
-            mappingId = mapping.Id;
+            mappingId = await AddMappingAsync(id);
         }
 
         context.Properties.RemoveRange(context.Properties.Where(x => x.RequestConfigRequestSchemaMappingId == mappingId));
@@ -172,6 +168,13 @@ public sealed class RequestConfigService(ApiConnectorDataContext context, IHttpC
         context.AddAudit(RecordType, "Delete", id, httpContextAccessor.HttpContext?.User.Identity?.Name, ApiConnectorCoreConstants.RestApiType);
         await context.SaveChangesAsync();
         return true;
+    }
+
+    private async Task<Guid> AddMappingAsync(Guid requestConfigId)
+    {
+        var (mapping, _) = await context.FindOrAddAsync<RequestConfigRequestSchemaMappingEntity>(null);
+        mapping.RequestConfigId = requestConfigId;
+        return mapping.Id;
     }
 
     private async Task SetChildrenAsync(RequestConfigEntity entity, Guid mappingId, Guid apiConfigId, Guid restEndpointId, List<RequestProperty> properties, string? placeholderBody)
