@@ -69,13 +69,13 @@ public sealed class MappingTests(HostFixture host)
         var names = await HostFixture.JsonAsync(await admin.GetAsync(Transform + "GetTransformsList"));
         var saved = await HostFixture.JsonAsync(await admin.PostAsJsonAsync(Transform + $"Upsert?RequestConfigRequestSchemaMappingId={mappingId}",
             new { transforms = new[] { new { transformerId = "uppercase", nodePath = "/a/b" }, new { transformerId = "trim", nodePath = "/a/b" } } }));
-        var applied = await HostFixture.JsonAsync(await admin.PostAsync(Transform + $"Transform?transformerId=uppercase&xmlDoc={xml}&inputData=x&nodePath=/a/b", null));
+        var applied = await HostFixture.JsonAsync(await admin.PostAsync(Transform + $"Transform?transformerId=uppercase&xmlDoc={xml}&inputData=%20shout%20&nodePath=/a/b", null));
         var unknown = await admin.PostAsync(Transform + $"Transform?transformerId=reverse&xmlDoc={xml}&inputData=x&nodePath=/a/b", null);
         Assert.Equal(HttpStatusCode.OK, (await admin.DeleteAsync(Transform + $"DeleteTransform/{saved[0].GetProperty("id")}")).StatusCode);
         var left = await HostFixture.JsonAsync(await admin.GetAsync(Transform + $"GetAllByMappingId?RequestConfigRequestSchemaMappingId={mappingId}"));
 
         Assert.Contains("uppercase", names.EnumerateArray().Select(n => n.GetString()));
-        Assert.Equal("<a><b> X </b><c>y</c></a>", applied.GetString());
+        Assert.Equal("<a><b> SHOUT </b><c>y</c></a>", applied.GetString());
         Assert.Equal(HttpStatusCode.NotFound, unknown.StatusCode);
         Assert.Equal("trim", left.EnumerateArray().Single().GetProperty("transformerId").GetString());
         Assert.Equal(HttpStatusCode.NotFound, (await admin.DeleteAsync(Transform + $"DeleteTransform/{saved[0].GetProperty("id")}")).StatusCode);

@@ -39,7 +39,7 @@ public sealed class LegacyApiConfigController : BaseController
 
             if (model == null)
             {
-                throw new InvalidOperationException($"ApiConfig with ID {id} not found.");
+                throw new NotFoundException($"ApiConfig with ID {id} not found.");
             }
 
             return CreateSuccessJson(model);

@@ -39,7 +39,7 @@ public class TransformController : BaseController
         {
             // The service's result is wrapped by CreateSuccessJson from the base controller rather
             // than returned raw.
-            return CreateSuccessJson(await _transformService.Transform(transformerId, xmlDoc, nodePath));
+            return CreateSuccessJson(await _transformService.Transform(transformerId, xmlDoc, inputData, nodePath));
         }
         catch (Exception e)
         {

@@ -9,7 +9,7 @@ namespace Obnonia.ApiConnector.Optimizely.Core.Features.Transform.Service;
 
 public interface ITransformService
 {
-    Task<string> Transform(string transformerId, string xmlDoc, string nodePath);
+    Task<string> Transform(string transformerId, string xmlDoc, string inputData, string nodePath);
 
     Task<List<string>> GetTransformsListAsync();
 
@@ -21,7 +21,7 @@ public interface ITransformService
 }
 
 /// <summary>
-/// Changes the text of the XML elements that an XPath selects, by one of the named transformers.
+/// Sets the text of the XML elements that an XPath selects to the input data, changed by one of the named transformers.
 /// </summary>
 public sealed class TransformService(ApiConnectorDataContext context) : ITransformService
 {
@@ -34,7 +34,7 @@ public sealed class TransformService(ApiConnectorDataContext context) : ITransfo
         ["trim"] = value => value.Trim()
     };
 
-    public Task<string> Transform(string transformerId, string xmlDoc, string nodePath)
+    public Task<string> Transform(string transformerId, string xmlDoc, string inputData, string nodePath)
     {
         if (!Transformers.TryGetValue(transformerId, out var transformer))
         {
@@ -44,7 +44,7 @@ public sealed class TransformService(ApiConnectorDataContext context) : ITransfo
         var document = XDocument.Parse(xmlDoc);
         foreach (var element in document.XPathSelectElements(nodePath))
         {
-            element.Value = transformer(element.Value);
+            element.Value = transformer(inputData);
         }
 
         return Task.FromResult(document.ToString(SaveOptions.DisableFormatting));
