@@ -40,7 +40,7 @@ public static class AddOnServiceExtensions
         services.AddOptions<AuthorizationOptions>()
             .Configure<IAuthorizationSchemeResolver, IOptions<AddOnSetupOptions>>((options, schemeResolver, setupOptions) =>
             {
-                options.AddPolicy("Obnonia:ApiConnectorOptimizely:Policy", policy =>
+                options.AddPolicy(ApiConnectorUIConstants.AuthorizationPolicy, policy =>
                 {
                     // Access needs one of the configured roles, or one of the default roles when
                     // none are configured.

@@ -21,7 +21,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.GlobalSettings;
 /// save the global Obnonia Connect settings.
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/[controller]/[action]")]
 public sealed class GlobalSettingsController(
     IGlobalSettingsService settingsService,

@@ -21,7 +21,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.HeaderController;
 /// This controller is used for the headers that are defined in the admin view GUI
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public class HeaderController : BaseController
 {

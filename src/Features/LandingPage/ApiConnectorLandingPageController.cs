@@ -9,6 +9,7 @@
  */
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Obnonia.ApiConnector.Optimizely.Common;
 using Obnonia.ApiConnector.Optimizely.Features.StaticFile;
 using System;
 using System.Linq;
@@ -20,7 +21,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.LandingPage;
 /// Controller specific for the landing page of the Obnonia Connect
 /// </summary>
 [ApiExplorerSettings(IgnoreApi = true)]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 public sealed class ApiConnectorLandingPageController(IStaticFileResolver staticFileProvider) : Controller
 {
     private readonly IStaticFileResolver _staticFileResolver = staticFileProvider;

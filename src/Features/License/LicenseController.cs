@@ -18,7 +18,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.License;
 /// Endpoint that returns the current license status for the embedded UI
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public sealed class LicenseController(
     ILicenseGate licenseGate,

@@ -23,7 +23,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.ModelMapping;
 /// Controller to manage the mapping between the various request services
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/[controller]/[action]")]
 public sealed class ModelMappingController(
     IModelMapperService modelMapperService,

@@ -17,7 +17,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.Property;
 /// Provides unique endpoint for handling properties which had no any mapping
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/property/[action]")]
 public class LegacyPropertyController : BaseController
 {

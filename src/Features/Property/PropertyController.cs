@@ -20,7 +20,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.Property;
 /// Provides unique endpoint for handling properties which had no any mapping
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public class PropertyController : BaseController
 {

@@ -21,7 +21,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.RequestConfig;
 /// provided unique endpoint for handling request configurations.
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/requestconfig/[action]")]
 public class LegacyRequestConfigController : BaseController
 {

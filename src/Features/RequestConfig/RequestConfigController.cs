@@ -25,7 +25,7 @@ namespace Obnonia.ApiConnector.Optimizely.Features.RequestConfig;
 /// Provides the unique Management endpoint for Request Configurations using REST API.
 /// </summary>
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public class RequestConfigController : BaseController
 {

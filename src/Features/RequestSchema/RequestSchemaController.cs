@@ -16,7 +16,7 @@ using Obnonia.ApiConnector.Optimizely.Core.Features.RequestSchema.Service;
 namespace Obnonia.ApiConnector.Optimizely.Features.RequestSchema;
 
 [ApiExplorerSettings(IgnoreApi = true)]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/[controller]/[action]")]
 public class RequestSchemaController : BaseController
 {

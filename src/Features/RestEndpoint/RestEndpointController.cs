@@ -12,7 +12,7 @@ using Obnonia.ApiConnector.Optimizely.Core.Features.RestEndpoint.Service;
 
 namespace Obnonia.ApiConnector.Optimizely.Features.RestEndpoint;
 
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public class RestEndpointController : BaseController
 {

@@ -20,7 +20,7 @@ using Obnonia.ApiConnector.Optimizely.Core.Features.RestSchema.Service;
 namespace Obnonia.ApiConnector.Optimizely.Features.RestSchema;
 
 [ApiController]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/v2/[controller]/[action]")]
 public class RestSchemaController : BaseController
 {

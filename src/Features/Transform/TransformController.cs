@@ -19,7 +19,7 @@ using Obnonia.ApiConnector.Optimizely.Core.Features.Transform.Service;
 namespace Obnonia.ApiConnector.Optimizely.Features.Transform;
 
 [ApiExplorerSettings(IgnoreApi = true)]
-[Authorize(Policy = "Obnonia:ApiConnectorOptimizely:Policy")]
+[Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
 [Route("/obnonia.apiconnector.optimizely/api/[controller]/[action]")]
 public class TransformController : BaseController
 {
