@@ -11,16 +11,12 @@ public class BaseController : Controller
 {
     protected static IActionResult CreateSuccessJson<T>(T objectToSerialize)
     {
-        var result = CreateActionResult(HttpStatusCode.OK, objectToSerialize);
-
-        return result;
+        return CreateActionResult(HttpStatusCode.OK, objectToSerialize);
     }
 
     protected static IActionResult CreateValidationErrorJson(ValidationModel validationModel)
     {
-        var result = CreateActionResult(HttpStatusCode.BadRequest, validationModel);
-
-        return result;
+        return CreateActionResult(HttpStatusCode.BadRequest, validationModel);
     }
 
     private static IActionResult CreateActionResult<T>(HttpStatusCode statusCode, T objectToSerialize)
@@ -32,13 +28,11 @@ public class BaseController : Controller
 
         string serializedData = JsonSerializer.Serialize(objectToSerialize, settings);
 
-        var result = new ContentResult
+        return new ContentResult
         {
             StatusCode = (int)statusCode,
             ContentType = "application/json",
             Content = serializedData
         };
-
-        return result;
     }
 }

@@ -62,8 +62,7 @@ public sealed class ApiConfigController : BaseController
     {
         if (!ModelState.IsValid)
         {
-            var validationModel = new ValidationModel(ModelState);
-            return CreateValidationErrorJson(validationModel);
+            return CreateValidationErrorJson(new ValidationModel(ModelState));
         }
 
         try
@@ -75,13 +74,11 @@ public sealed class ApiConfigController : BaseController
 
             bool isNew = !await _apiConfigService.ExistsRestAsync(model.Id);
 
-            string id = string.Empty;
-
             List<RestEndpointRequestSummaryDto> endpoints = await _restSchemaService.GetRestApiSchemaEndpointsAsync(model.SchemaData);
 
             if (isNew)
             {
-                id = await _apiConfigService.SaveWithEndpointsRestAsync(model, endpoints, User.Identity?.Name);
+                var id = await _apiConfigService.SaveWithEndpointsRestAsync(model, endpoints, User.Identity?.Name);
                 _logger.LogInformation(ApiConnectorCoreConstants.LogPrefix + $" Created new Api Config with ID {id}.");
 
                 return Ok(id);
@@ -95,7 +92,7 @@ public sealed class ApiConfigController : BaseController
                     throw new InvalidOperationException("The schema contains no paths; endpoints were not updated.");
                 }
 
-                id = await _apiConfigService.UpdateWithEndpointsRestAsync(model, endpoints, User.Identity?.Name);
+                var id = await _apiConfigService.UpdateWithEndpointsRestAsync(model, endpoints, User.Identity?.Name);
                 _logger.LogInformation(ApiConnectorCoreConstants.LogPrefix + $" Updated existing Api Config with ID {id}.");
 
                 return Ok(id);
@@ -213,7 +210,7 @@ public sealed class ApiConfigController : BaseController
                     {
                         requestMessage.Headers.TryAddWithoutValidation(
                             "User-Agent",
-                            Core.Features.ApiClient.Service.OutboundHeaderResolver.DefaultUserAgent);
+                            OutboundHeaderResolver.DefaultUserAgent);
                     }
 
                     // Add body if present
@@ -221,8 +218,7 @@ public sealed class ApiConfigController : BaseController
                     {
                         if (method == HttpMethod.Post || method == HttpMethod.Put || method.Method.Equals("PATCH", StringComparison.OrdinalIgnoreCase))
                         {
-                            HttpContent content = new StringContent(request.Body, System.Text.Encoding.UTF8, request.ContentType ?? "application/json");
-                            requestMessage.Content = content;
+                            requestMessage.Content = new StringContent(request.Body, System.Text.Encoding.UTF8, request.ContentType ?? "application/json");
                         }
                     }
 
@@ -230,7 +226,7 @@ public sealed class ApiConfigController : BaseController
                     HttpResponseMessage response = await httpClient.SendAsync(requestMessage);
                     var responseContent = await response.Content.ReadAsStringAsync();
 
-                    var result = CreateSuccessJson(new
+                    return CreateSuccessJson(new
                     {
                         StatusCode = (int)response.StatusCode,
                         Status = response.StatusCode.ToString(),
@@ -240,8 +236,6 @@ public sealed class ApiConfigController : BaseController
                         Content = responseContent,
                         ContentLength = responseContent?.Length ?? 0
                     });
-
-                    return result;
                 }
             }
         }

@@ -46,7 +46,7 @@ public sealed class LegacyApiConfigController : BaseController
         }
         catch (Exception exception)
         {
-            _logger.LogError(exception, Core.Common.ApiConnectorCoreConstants.LogPrefix + " Failed to retrieve Api Config.");
+            _logger.LogError(exception, ApiConnectorCoreConstants.LogPrefix + " Failed to retrieve Api Config.");
             throw;
         }
     }
@@ -62,7 +62,7 @@ public sealed class LegacyApiConfigController : BaseController
         }
         catch (Exception exception)
         {
-            _logger.LogError(exception, Core.Common.ApiConnectorCoreConstants.LogPrefix + " Failed to retrieve Api Configs.");
+            _logger.LogError(exception, ApiConnectorCoreConstants.LogPrefix + " Failed to retrieve Api Configs.");
             throw;
         }
     }
@@ -72,20 +72,18 @@ public sealed class LegacyApiConfigController : BaseController
     {
         if (!ModelState.IsValid)
         {
-            var validationModel = new ValidationModel(ModelState);
-            return CreateValidationErrorJson(validationModel);
+            return CreateValidationErrorJson(new ValidationModel(ModelState));
         }
 
         try
         {
-            string? requestedBy = User.Identity?.Name;
-            var id = await _apiConfigService.SaveAsync(model, requestedBy);
+            var id = await _apiConfigService.SaveAsync(model, User.Identity?.Name);
 
             return CreateSuccessJson(id);
         }
         catch (Exception exception)
         {
-            _logger.LogError(exception, Core.Common.ApiConnectorCoreConstants.LogPrefix + " Failed to save Api Config.");
+            _logger.LogError(exception, ApiConnectorCoreConstants.LogPrefix + " Failed to save Api Config.");
             throw;
         }
     }

@@ -141,6 +141,6 @@ public class RestSchemaController : BaseController
 
     private string GetCurrentUser()
     {
-        return this.HttpContext?.User?.Identity?.Name ?? "System";
+        return HttpContext?.User?.Identity?.Name ?? "System";
     }
 }

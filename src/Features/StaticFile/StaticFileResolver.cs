@@ -23,7 +23,7 @@ internal sealed class StaticFileResolver : IStaticFileResolver
     public StaticFileResolver()
     {
         // GetAssembly is declared to return a nullable Assembly, hence the nullable field.
-        _assembly = System.Reflection.Assembly.GetAssembly(typeof(StaticFileResolver));
+        _assembly = Assembly.GetAssembly(typeof(StaticFileResolver));
         _fileProvider = new EmbeddedFileProvider(_assembly);
     }
 
@@ -226,7 +226,7 @@ internal sealed class StaticFileResolver : IStaticFileResolver
         
         // The extension is lowercased, so ".JS" and ".js" both give application/javascript. An
         // unknown extension gives application/octet-stream.
-        var ext = System.IO.Path.GetExtension(fileName).ToLowerInvariant();
+        var ext = Path.GetExtension(fileName).ToLowerInvariant();
         return ext switch
         {
             ".js" => "application/javascript",

@@ -28,8 +28,8 @@ public class TransformController : BaseController
 
     public TransformController(ITransformService transformService, ILogger<TransformController> logger)
     {
-        this._transformService = transformService;
-        this._logger = logger;
+        _transformService = transformService;
+        _logger = logger;
     }
 
     [HttpPost]
