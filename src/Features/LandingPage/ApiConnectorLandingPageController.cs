@@ -22,9 +22,9 @@ namespace Obnonia.ApiConnector.Optimizely.Features.LandingPage;
 /// </summary>
 [ApiExplorerSettings(IgnoreApi = true)]
 [Authorize(Policy = ApiConnectorUIConstants.AuthorizationPolicy)]
-public sealed class ApiConnectorLandingPageController(IStaticFileResolver staticFileProvider) : Controller
+public sealed class ApiConnectorLandingPageController(IStaticFileResolver staticFileResolver) : Controller
 {
-    private readonly IStaticFileResolver _staticFileResolver = staticFileProvider;
+    private readonly IStaticFileResolver _staticFileResolver = staticFileResolver;
 
     /// <summary>
     /// The base controller for the landing page. Returns the view for the selected API type, including the SOAP asset names when SOAP is selected.

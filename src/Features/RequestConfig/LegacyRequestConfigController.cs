@@ -31,18 +31,18 @@ public class LegacyRequestConfigController : BaseController
     /// Used only by MakeApiRequest, which calls the outside service for a stored config instead of
     /// reading the config itself.
     /// </summary>
-    private readonly IApiClientService _apiClientRequest;
+    private readonly IApiClientService _apiClientService;
 
     /// <summary>
     /// RequestConfigController constructor
     /// </summary>
     /// <param name="service" <see cref="IRequestConfigService"></param> />
     /// <param name="logger"></param>
-    public LegacyRequestConfigController(IRequestConfigService service, ILogger<LegacyRequestConfigController> logger, IApiClientService apiClientRequest)
+    public LegacyRequestConfigController(IRequestConfigService service, ILogger<LegacyRequestConfigController> logger, IApiClientService apiClientService)
     {
         _requestConfigService = service;
         _logger = logger;
-        _apiClientRequest= apiClientRequest;
+        _apiClientService = apiClientService;
     }
     /// <summary>
     /// Gets a Request Config by its unique identifier.
@@ -79,10 +79,10 @@ public class LegacyRequestConfigController : BaseController
         {
             
 
-            var RequestConfig = await _requestConfigService.GetAllByIdAsync(id)
+            var requestConfigs = await _requestConfigService.GetAllByIdAsync(id)
                 ?? throw new InvalidOperationException($"RequestConfig with ID {id} not found.");
 
-            return CreateSuccessJson(RequestConfig);
+            return CreateSuccessJson(requestConfigs);
         }
         catch (Exception ex)
         {
@@ -174,7 +174,7 @@ public class LegacyRequestConfigController : BaseController
 
             // The whole outbound call is handed to CallApiAsync; a null response is treated like a
             // missing config and rethrown as InvalidOperationException after logging.
-            var requestConfig = await _apiClientRequest.CallApiAsync(requestConfigId)
+            var requestConfig = await _apiClientService.CallApiAsync(requestConfigId)
                 ?? throw new InvalidOperationException($"RequestConfig with ID {requestConfigId} not found.");
 
             return CreateSuccessJson(requestConfig);

@@ -32,7 +32,7 @@ public class RequestConfigController : BaseController
     private readonly IRequestConfigService _requestConfigService;
     private readonly IRestEndpointService _restEndpointService;
     private readonly IApiConfigService _apiConfigService;
-    private readonly IApiClientService _apiClientRequest;
+    private readonly IApiClientService _apiClientService;
     private readonly IRestSchemaService _restSchemaService;
     private readonly ILogger<RequestConfigController> _logger;
 
@@ -45,14 +45,14 @@ public class RequestConfigController : BaseController
         IApiConfigService apiConfigService,
         IRestSchemaService restSchemaService,
         ILogger<RequestConfigController> logger,
-        IApiClientService apiClientRequest)
+        IApiClientService apiClientService)
     {
         _requestConfigService = service;
         _restEndpointService = restEndpointService;
         _apiConfigService = apiConfigService;
         _restSchemaService = restSchemaService;
         _logger = logger;
-        _apiClientRequest = apiClientRequest;
+        _apiClientService = apiClientService;
     }
 
     /// <summary>
@@ -174,7 +174,6 @@ public class RequestConfigController : BaseController
             var details = await _restSchemaService.FetchEndpointDetailsFromSchema(
                 schemaData, endpoint.Path, endpoint.Method, false);
 
-            Guid requestConfigId;
             // Guid.Empty in RequestConfigId selects creation, and any other value selects an
             // update of that id. Either branch returns the id from the service as the 200 body.
             if (model.RequestConfigId != Guid.Empty)
@@ -194,7 +193,7 @@ public class RequestConfigController : BaseController
             else
             {
                 // Create new
-                requestConfigId = await _requestConfigService.CreateRequestConfigWithChildrenRestAsync(
+                var requestConfigId = await _requestConfigService.CreateRequestConfigWithChildrenRestAsync(
                     model.ApiConfigId,
                     model.RestEndpointId,
                     details.Properties,
@@ -278,7 +277,7 @@ public class RequestConfigController : BaseController
         {
             // Calls the outside service described by the stored config and returns its response as
             // the body. A null response is rethrown as InvalidOperationException after logging.
-            var response = await _apiClientRequest.CallApiAsync(id)
+            var response = await _apiClientService.CallApiAsync(id)
                        ?? throw new InvalidOperationException($"RequestConfig with ID {id} not found.");
 
             return Ok(response);
