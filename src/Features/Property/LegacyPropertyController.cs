@@ -25,9 +25,9 @@ public class LegacyPropertyController : BaseController
     private readonly ILogger<PropertyController> _logger;
 
     /// <summary>
-    /// PropertyController constructor
+    /// LegacyPropertyController constructor
     /// </summary>
-    /// <param name="service" <see cref="IPropertyService"></param> />
+    /// <param name="service"><see cref="IPropertyService"/></param>
     /// <param name="logger"></param>
     public LegacyPropertyController(IPropertyService service, ILogger<PropertyController> logger)
     {

@@ -31,9 +31,9 @@ public class PropertyController : BaseController
     /// <summary>
     /// PropertyController constructor
     /// </summary>
-    /// <param name="service" <see cref="IPropertyService"></param> />
+    /// <param name="service"><see cref="IPropertyService"/></param>
     /// <param name="logger"></param>
-    /// <param name="requestConfigService"></param> />
+    /// <param name="requestConfigService"></param>
     public PropertyController(IPropertyService service, IRequestConfigService requestConfigService,  ILogger<PropertyController> logger)
     {
         _propertyService = service;

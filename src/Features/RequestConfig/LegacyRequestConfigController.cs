@@ -34,9 +34,9 @@ public class LegacyRequestConfigController : BaseController
     private readonly IApiClientService _apiClientService;
 
     /// <summary>
-    /// RequestConfigController constructor
+    /// LegacyRequestConfigController constructor
     /// </summary>
-    /// <param name="service" <see cref="IRequestConfigService"></param> />
+    /// <param name="service"><see cref="IRequestConfigService"/></param>
     /// <param name="logger"></param>
     public LegacyRequestConfigController(IRequestConfigService service, ILogger<LegacyRequestConfigController> logger, IApiClientService apiClientService)
     {
